@@ -40,6 +40,7 @@ internal static class DriverSetup
     /// <summary>Install on demand. Copies the verified files and runs the PawnIO installer.</summary>
     public static bool InstallNow(Action<string>? log)
     {
+        if (!AskUser()) { log?.Invoke("Driver install cancelled."); return false; }
         // Any exception in this block, including a hash mismatch or a failed write, is logged and
         // returns false without the readiness check below.
         try

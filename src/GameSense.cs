@@ -118,7 +118,7 @@ namespace PritaLix
                 bool ok;
                 try
                 {
-                    SetStretchBltMode(memDc, 3);        // STRETCH_HALFTONE: area-averaged, so HUD pixels survive the 320x180 reduction
+                    SetStretchBltMode(memDc, 4);        // STRETCH_HALFTONE: area-averaged, so HUD pixels survive the 320x180 reduction
                     // Scales the whole primary screen into the DIB. A 1920x1080 screen, for
                     // example, is reduced by 6 in each direction.
                     ok = StretchBlt(memDc, 0, 0, W, H, screen, 0, 0, sb.Width, sb.Height, unchecked((int)0x00CC0020)); // SRCCOPY
