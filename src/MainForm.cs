@@ -37,7 +37,7 @@ internal sealed class MainForm : Form
     internal Effects.Info Effect = Effects.All[0];
     internal Color PickedColor = Color.FromArgb(0, 150, 255);
 
-    private readonly TextBox logBox = new() { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Bottom, Height = 150 };
+    internal readonly TextBox LogBox = new() { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Bottom, Height = 150 };
     private readonly FlowLayoutPanel tilePanel = new() { Dock = DockStyle.Top, Height = 140, AutoScroll = true, Padding = new Padding(12) };
     private readonly Smbus bus = new();
     private readonly FanManager fans = new();
@@ -67,11 +67,11 @@ internal sealed class MainForm : Form
         body.Controls.Add(EffectsPanel(), 0, 0);
         body.Controls.Add(FansAndGamePanel(), 1, 0);
         body.Controls.Add(Section("Hardware", HardwareList), 2, 0);
-        logBox.BackColor = Theme.Surface2; logBox.ForeColor = Theme.Text;
+        LogBox.BackColor = Theme.Surface2; LogBox.ForeColor = Theme.Text;
         tilePanel.Controls.Add(InstallButton);
         Controls.Add(body);
         Controls.Add(tilePanel);
-        Controls.Add(logBox);
+        Controls.Add(LogBox);
 
         InstallButton.Click += (_, _) => Install();
         effectTimer.Tick += (_, _) => DriveSticks();
@@ -95,7 +95,7 @@ internal sealed class MainForm : Form
     internal void Log(string line)
     {
         if (IsHandleCreated && InvokeRequired) { BeginInvoke(new Action(() => Log(line))); return; }
-        logBox.AppendText(DateTime.Now.ToString("HH:mm:ss  ") + line + Environment.NewLine);
+        LogBox.AppendText(DateTime.Now.ToString("HH:mm:ss  ") + line + Environment.NewLine);
     }
 
     // -------- RGB RAM --------
