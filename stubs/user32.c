@@ -1,7 +1,8 @@
 /*
  * Stand-in for the user32.dll and gdi32.dll calls that PritaLix's GameSense makes, over libX11.
  * Built as libuser32x11.so; PritaLix.exe.config maps both DLL names to it. A window handle is an
- * X window id. The foreground window is the X input focus (or the root's _NET_ACTIVE_WINDOW),
+ * X window id. The foreground window is the X input focus (or the root's _NET_ACTIVE_WINDOW, or with
+ * PointerRoot focus the top-level window under the pointer),
  * raised to the nearest ancestor that carries _NET_WM_PID or a name; its process id comes from
  * _NET_WM_PID. GetDC(0) is the screen; StretchBlt reads it with XGetImage and, in HALFTONE mode,
  * averages each destination pixel's source area (other modes take the nearest pixel) into a
@@ -70,6 +71,11 @@ void *GetForegroundWindow(void)
     int revert;
     XGetInputFocus(dpy, &w, &revert);
     if ((w == None || w == PointerRoot || w == root) && get_cardinal(root, "_NET_ACTIVE_WINDOW", &active)) w = (Window)active;
+    if (w == PointerRoot) {   /* focus follows the pointer: the top-level window under it */
+        Window r, child = None; int rx, ry, wx, wy; unsigned int mask;
+        XQueryPointer(dpy, root, &r, &child, &rx, &ry, &wx, &wy, &mask);
+        w = child;
+    }
     while (w != None && w != PointerRoot && w != root) {
         unsigned long pid;
         char *name = window_name(w);

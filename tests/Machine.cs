@@ -12,7 +12,24 @@ internal static class Machine
     static Machine()
     {
         Environment.SetEnvironmentVariable("PRITALIX_STICKS", Sticks);
+        // No test touches the machine's own fans: the default hwmon root is an empty made folder.
+        Environment.SetEnvironmentVariable("PRITALIX_HWMON", Folder());
         File.WriteAllBytes(Module, new byte[64]);
+    }
+
+    /// <summary>A new empty folder under the temp folder.</summary>
+    public static string Folder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pritalix-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    /// <summary>Writes each (relative path, text) pair under root, making the folders on the way.</summary>
+    public static string Files(string root, params (string path, string text)[] files)
+    {
+        foreach (var (path, text) in files)
+        {
+            string full = Path.Combine(root, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(full)!);
+            File.WriteAllText(full, text);
+        }
+        return root;
     }
 
     /// <summary>Starts the app's window on the emulated machine.</summary>
