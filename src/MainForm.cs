@@ -42,7 +42,7 @@ internal sealed class MainForm : Form
     private readonly Smbus bus = new();
     private readonly FanManager fans = new();
     private readonly GameSense sense = new();
-    private readonly ToolTip tips = new();
+    internal readonly ToolTip Tips = new();
     private readonly System.Windows.Forms.Timer effectTimer = new() { Interval = 33 };
     private readonly System.Windows.Forms.Timer fanTimer = new() { Interval = 1000 };
     private readonly System.Windows.Forms.Timer gameTimer = new() { Interval = 50 };
@@ -147,7 +147,7 @@ internal sealed class MainForm : Form
         foreach (var info in Effects.All)
         {
             var b = new Button { Text = info.Name, Width = 150, Height = 30, FlatStyle = FlatStyle.Flat, BackColor = Theme.Surface2 };
-            tips.SetToolTip(b, info.Tip);
+            Tips.SetToolTip(b, info.Tip);
             b.Click += (_, _) => Choose(Effects.Find(b.Text));
             flow.Controls.Add(b);
         }
