@@ -12,21 +12,31 @@ public class EffectsTests
     }
 
     [Fact]
-    public void EffectButtonsChooseTheEffectAndMusicWithoutAudioShowsLevelZero()
+    public void EffectButtonsChooseTheEffectAndMusicFollowsTheAudioLevel()
     {
-        using var form = Machine.Start();
-        foreach (var info in Effects.All)
-            Assert.Equal(info.Tip, form.Tips.GetToolTip(Machine.Find<Button>(form, info.Name)));
-        var colour = Machine.Find<Button>(form, "Colour...");
-        Machine.Find<Button>(form, "Police lights").PerformClick();
-        Assert.False(colour.Enabled);
-        Machine.Find<Button>(form, "Music").PerformClick();
-        Assert.True(colour.Enabled);
-        Assert.Equal(EffectKind.Music, form.Effect.Kind);
-        form.DriveSticks();
-        // No audio output here: the level stays 0 and the meter lights only its first LED, green.
-        Assert.Contains("Music: no audio level", Machine.Log(form));
-        Assert.Equal(new[] { Color.Lime.ToArgb(), Color.Black.ToArgb(), Color.Black.ToArgb() }, form.Sticks.Select(s => s.Sent.ToArgb()));
+        string level = Path.Combine(Machine.Folder(), "level");
+        File.WriteAllText(level, "0.1");
+        Environment.SetEnvironmentVariable("PRITALIX_AUDIO_LEVEL", level);
+        try
+        {
+            using var form = Machine.Start();
+            foreach (var info in Effects.All)
+                Assert.Equal(info.Tip, form.Tips.GetToolTip(Machine.Find<Button>(form, info.Name)));
+            var colour = Machine.Find<Button>(form, "Colour...");
+            Machine.Find<Button>(form, "Police lights").PerformClick();
+            Assert.False(colour.Enabled);
+            Machine.Find<Button>(form, "Music").PerformClick();
+            Assert.True(colour.Enabled);
+            Assert.Equal(EffectKind.Music, form.Effect.Kind);
+            Assert.DoesNotContain("no audio level", Machine.Log(form));
+            // The three sticks are a meter: a low level lights only the first, green; a full one lights all.
+            form.DriveSticks();
+            Assert.Equal(new[] { Color.Lime.ToArgb(), Color.Black.ToArgb(), Color.Black.ToArgb() }, form.Sticks.Select(s => s.Sent.ToArgb()));
+            File.WriteAllText(level, "1");
+            form.DriveSticks();
+            Assert.All(form.Sticks, s => Assert.NotEqual(Color.Black.ToArgb(), s.Sent.ToArgb()));
+        }
+        finally { Environment.SetEnvironmentVariable("PRITALIX_AUDIO_LEVEL", null); }
     }
 
     [Fact]
