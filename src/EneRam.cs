@@ -148,13 +148,11 @@ internal sealed class EneRam
         }
         string? f;
         // Fast path for live effects: only the direct colour block is rewritten, and only for a
-        // bank whose mode was set since its last Reset. Otherwise the full setup runs even when
+        // bank whose full setup succeeded since its last Reset. Otherwise the full setup runs even when
         // full is false.
         if (!full && modeSet.Contains(addr))
             return WriteBank(addr, REG_COLORS, array, "color block");
         if (!WriteReg(addr, REG_MODE, MODE_STATIC)) return "mode register";
-        // The bank is recorded as soon as the mode write succeeds.
-        modeSet.Add(addr);
 
         // Effect colour block first, then direct mode, then the direct colour block.
         f = WriteBank(addr, REG_COLORS_EFFECT, array, "effect color block");
@@ -164,6 +162,8 @@ internal sealed class EneRam
         if (f != null) return f;
         // Returns null on success, or the name of the first step that failed.
         if (!WriteReg(addr, REG_APPLY, 0x01)) return "apply register"; // make mode, colors and effect all take effect
+        // The bank is recorded only once every setup write has succeeded, so a failed setup runs again.
+        modeSet.Add(addr);
         return null;
     }
 
