@@ -100,9 +100,9 @@ internal class DeviceTile : Control
         TextRenderer.DrawText(g, Glyph, Theme.Section, glyphRect, Theme.Text, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
 
         // labels
-        int labelW = Width - 66 - 96; // leave room for the toggle on the right
+        int labelW = ToggleRect.Left - 34 - 6 - 64; // leave room for the toggle on the right
         // labelW leaves 64 px on the left for the glyph and stops 6 px short of the ON/OFF label,
-        // which starts at Width − 92: 250 − 162 gives 88 px of text, cut with an ellipsis beyond that.
+        // drawn 34 px left of the switch: 192 − 104 gives 88 px of text, cut with an ellipsis beyond that.
         TextRenderer.DrawText(g, Text, Theme.BodyBold, new Rectangle(64, 14, labelW, 20), Theme.Text, TextFormatFlags.Top | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
         TextRenderer.DrawText(g, Caption, Theme.Small, new Rectangle(64, 34, labelW, 18), Theme.Muted, TextFormatFlags.Top | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
 
