@@ -121,7 +121,7 @@ namespace PritaLix
                     SetStretchBltMode(memDc, 4);        // STRETCH_HALFTONE: area-averaged, so HUD pixels survive the 320x180 reduction
                     // Scales the whole primary screen into the DIB. A 1920x1080 screen, for
                     // example, is reduced by 6 in each direction.
-                    ok = StretchBlt(memDc, 0, 0, W, H, screen, 0, 0, sb.Width, sb.Height, unchecked((int)0x00CC0020)); // SRCCOPY
+                    ok = StretchBlt(memDc, 0, 0, W, H, screen, 0, 0, sb.Width, sb.Height, 0x00CC0020); // SRCCOPY
                 }
                 finally { ReleaseDC(IntPtr.Zero, screen); }
                 if (!ok) { CaptureError = "StretchBlt failed"; return false; }
@@ -170,8 +170,8 @@ namespace PritaLix
             const int kill1 = 61;    // top-right feed - kill text sits here
             const int ammo0 = 129;   // bottom-right weapon/ammo block - fixed HUD anchor
 
-            double sumEdgeRed = 0, sumOuterW = 0, sumInnerRed = 0, sumInnerW = 0;
-            int centerRed = 0, centerPx = 0, killR = 0, killPx = 0;
+            double sumEdgeRed = 0, sumEdgeW = 0, sumInnerRed = 0, sumInnerW = 0;
+            int centerRed = 0, centerPx = 0, killBrightPx = 0, killPx = 0;
             int ammoBrightPx = 0, ammoBrightRed = 0, ammoPx = 0, ammoDelta = 0;
             long lumaSum = 0;
 
@@ -200,19 +200,19 @@ namespace PritaLix
 
                         // The frame's border counts as edge, the reticle square as
                         // interior; everything else is ignored here.
-                        bool inTextZone = x >= hx0 && x <= hx1 && y >= hy0 && y <= hy1;
+                        bool inInner = x >= hx0 && x <= hx1 && y >= hy0 && y <= hy1;
                         // The edge band is the top 23 rows, the bottom 23 rows (y > 156), the left
                         // 41 columns and the right 41 columns (x > 278).
-                        bool inEdge = !inTextZone && (y < 23 || y > H - 24 || x < 41 || x > W - 42);
+                        bool inEdge = !inInner && (y < 23 || y > H - 24 || x < 41 || x > W - 42);
                         if (inEdge)
                         {
                             // A pixel with lum 35 gets weight 0.5, and any pixel from 70 up gets
                             // 1. EdgeRed later divides by the summed weights, so dark pixels count
                             // less without dragging the average to zero.
                             double weight = Math.Min(1, lum / 70.0); // near-black wallpaper damps the signal, not silences it
-                            sumEdgeRed += redRaw * weight; sumOuterW += weight;
+                            sumEdgeRed += redRaw * weight; sumEdgeW += weight;
                         }
-                        else if (inTextZone)
+                        else if (inInner)
                         {
                             sumInnerRed += redRaw; sumInnerW += 1;
                         }
@@ -231,7 +231,7 @@ namespace PritaLix
                     bool killBright = lum > 185 && mx - mn < 45;
                     // The spread test (channel range under 45) rejects coloured text. The region
                     // is 62 rows by 116 columns, so killPx is the same every frame.
-                    if (inKill && x >= 204) { killPx++; if (killBright) killR++; }
+                    if (inKill && x >= 204) { killPx++; if (killBright) killBrightPx++; }
 
                     // Ammo block: brightness, bright red, and the change against
                     // the previous frame's luma.
@@ -251,19 +251,19 @@ namespace PritaLix
             // From the next frame on, ammo deltas are counted; Clear turns this off again.
             havePrev = true;
 
-            EdgeRed = sumOuterW > 0 ? sumEdgeRed / sumOuterW : 0;
+            EdgeRed = sumEdgeW > 0 ? sumEdgeRed / sumEdgeW : 0;
             InnerRed = sumInnerW > 0 ? sumInnerRed / sumInnerW : 0;
             // Vignette is border red beyond what the centre already shows. EdgeRed 0.3 with
             // InnerRed 0.2 gives 0.3-0.17 = 0.13, and an evenly red frame leaves only 15% of its
             // redness.
             Vignette = Math.Max(0, EdgeRed - InnerRed * 0.85);
             CenterRed = centerPx > 0 ? (double)centerRed / centerPx : 0;
-            KillText = killPx > 0 ? (double)killR / killPx : 0;
+            KillText = killPx > 0 ? (double)killBrightPx / killPx : 0;
             AmmoChange = ammoPx > 0 ? (double)ammoDelta / ammoPx : 0;
             AmmoRed = ammoPx > 0 ? (double)ammoBrightRed / ammoPx : 0;
             // Uses raw pixel counts rather than fractions: 90 bright pixels across the kill text
             // and the ammo block saturate it at 1.
-            HudLevel = Math.Max(0, Math.Min(1, (killR + ammoBrightPx) / 90.0));
+            HudLevel = Math.Max(0, Math.Min(1, (killBrightPx + ammoBrightPx) / 90.0));
             Luma = lumaSum / (double)(W * H) / 255.0;
             // Black means an average luma under 2%, about 5 on the 0..255 scale.
             Black = Luma < 0.02;
