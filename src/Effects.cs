@@ -155,7 +155,7 @@ internal static class Effects
                 // second half lights the upper half blue, each flashing three times. A single LED
                 // shows both. With n = 8, LEDs 0–3 are red and LEDs 4–7 are blue.
                 bool lit = n <= 1 || (i < n / 2 ? left : !left);
-                if (!lit || !flash) return ((byte)0, (byte)0, (byte)0);
+                if (!lit || !flash) return (0, 0, 0);
                 return left ? ((byte)255, (byte)0, (byte)0) : ((byte)0, (byte)40, (byte)255);
             }
             case EffectKind.FlashAndDash:
@@ -165,7 +165,7 @@ internal static class Effects
                 // the dash from 0.30 to 0.85, then dark again.
                 bool flash = ph < 0.05 || (ph >= 0.10 && ph < 0.15);
                 if (flash) return (cr, cg, cb);
-                if (ph < 0.30 || ph > 0.85) return ((byte)0, (byte)0, (byte)0);
+                if (ph < 0.30 || ph > 0.85) return (0, 0, 0);
                 if (n <= 1) return Scale(cr, cg, cb, Pulse(ph, 0.30, 0.85));
                 // The dash front runs from 0 to 1.2, so its 0.2-wide fading tail leaves the end of
                 // the strip before the phase ends.
@@ -205,7 +205,7 @@ internal static class Effects
                 // Longer strips act as a meter: LEDs with pos up to the level are lit, with hue
                 // running from green at LED 0 to red at the end. For example, n = 10 and level
                 // 0.45 light LEDs 0–4.
-                if (pos > level) return ((byte)0, (byte)0, (byte)0);
+                if (pos > level) return (0, 0, 0);
                 return Hsv(120.0 - 120.0 * pos, 1.0, 1.0);
             }
             case EffectKind.Fire:

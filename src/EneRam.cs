@@ -139,26 +139,26 @@ internal sealed class EneRam
         // Each LED takes three bytes in R, B, G order. For example, 8 LEDs make a 24-byte block,
         // written as chunks of 15 and 9 bytes at the base register and base + 15. A count of zero
         // gives an empty array, so the block writes do nothing.
-        var array = new byte[ledCount * 3];
+        var colors = new byte[ledCount * 3];
         for (int i = 0; i < ledCount; i++)      // byte order is R, B, G
         {
-            array[i * 3 + 0] = r;
-            array[i * 3 + 1] = b;
-            array[i * 3 + 2] = g;
+            colors[i * 3 + 0] = r;
+            colors[i * 3 + 1] = b;
+            colors[i * 3 + 2] = g;
         }
         string? f;
         // Fast path for live effects: only the direct colour block is rewritten, and only for a
         // bank whose full setup succeeded since its last Reset. Otherwise the full setup runs even when
         // full is false.
         if (!full && modeSet.Contains(addr))
-            return WriteBank(addr, REG_COLORS, array, "color block");
+            return WriteBank(addr, REG_COLORS, colors, "color block");
         if (!WriteReg(addr, REG_MODE, MODE_STATIC)) return "mode register";
 
         // Effect colour block first, then direct mode, then the direct colour block.
-        f = WriteBank(addr, REG_COLORS_EFFECT, array, "effect color block");
+        f = WriteBank(addr, REG_COLORS_EFFECT, colors, "effect color block");
         if (f != null) return f;
         if (!WriteReg(addr, REG_DIRECT, 0x01)) return "direct-mode register";
-        f = WriteBank(addr, REG_COLORS, array, "color block");
+        f = WriteBank(addr, REG_COLORS, colors, "color block");
         if (f != null) return f;
         // Returns null on success, or the name of the first step that failed.
         if (!WriteReg(addr, REG_APPLY, 0x01)) return "apply register"; // make mode, colors and effect all take effect
@@ -167,14 +167,14 @@ internal sealed class EneRam
         return null;
     }
 
-    private string? WriteBank(byte addr, ushort reg, byte[] array, string what)
+    private string? WriteBank(byte addr, ushort reg, byte[] colors, string what)
     {
         // Each chunk goes to reg + pos, so consecutive chunks land on consecutive registers. On
         // failure the message names the byte range, for example "color block (bytes 15-23)".
-        for (int pos = 0; pos < array.Length; pos += CHUNK)
+        for (int pos = 0; pos < colors.Length; pos += CHUNK)
         {
-            int count = Math.Min(CHUNK, array.Length - pos);
-            if (!WriteBlk(addr, (ushort)(reg + pos), array, pos, count))
+            int count = Math.Min(CHUNK, colors.Length - pos);
+            if (!WriteBlk(addr, (ushort)(reg + pos), colors, pos, count))
                 return $"{what} (bytes {pos}-{pos + count - 1})";
         }
         return null;
