@@ -35,7 +35,7 @@ internal sealed class MainForm : Form
     internal readonly PictureBox Preview = new() { Width = GameSense.W, Height = GameSense.H, BackColor = Color.Black, SizeMode = PictureBoxSizeMode.Zoom };
     internal readonly GameDetector Detector = new();
     internal Effects.Info Effect = Effects.All[0];
-    internal Color PickedColor = Color.FromArgb(0, 150, 255);
+    internal Color PickedColor = Theme.Accent;
 
     internal readonly TextBox LogBox = new() { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Bottom, Height = 150 };
     private readonly FlowLayoutPanel tilePanel = new() { Dock = DockStyle.Top, Height = 140, AutoScroll = true, Padding = new Padding(12) };
